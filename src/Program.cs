@@ -40,7 +40,7 @@ namespace UdcExtract
         {
             Console.WriteLine("Unpacking UDC via EXPAND.EXE.");
 
-            string args = String.Format("\"{0}\" {1}", filename, Path.GetTempPath());
+            string args = String.Format("\"{0}\" \"{1}\"", filename, Path.GetTempPath().TrimEnd(Path.DirectorySeparatorChar));
             bool success = RunCommand("EXPAND.EXE", args);
             if (success)
             {
@@ -70,6 +70,11 @@ namespace UdcExtract
                 {
                     Console.WriteLine("Timed out; Killing process.");
                     process.Kill();
+                    return false;
+                }
+                if (process.ExitCode != 0)
+                {
+                    return false;
                 }
             }
             return true;
@@ -160,10 +165,21 @@ namespace UdcExtract
                     {
                         string fname  = ReadCString(br);
                         int    fsize  = br.ReadInt32();
+                        if (fsize < 0)
+                        {
+                            Console.WriteLine("Corrupt or incomplete file.");
+                            return false;
+                        }
                         PrintFileInfo(fname, fsize);
                         if (doExtract)
                         {
-                            if (!ExtractDecodedFile(br, directory + fname, fsize))
+                            string destPath = Path.GetFullPath(directory + fname);
+                            if (!destPath.StartsWith(Path.GetFullPath(directory), StringComparison.Ordinal))
+                            {
+                                Console.WriteLine("File name leaves the output directory.");
+                                return false;
+                            }
+                            if (!ExtractDecodedFile(br, destPath, fsize))
                             {
                                 return false;
                             }

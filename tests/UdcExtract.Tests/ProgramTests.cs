@@ -159,6 +159,10 @@ namespace UdcExtract.Tests
             File.WriteAllBytes(path, Upd(2, ("a.bin", Raw)));
             Assert.Contains("UPD file missing header or wrong version.", Run(path, dir));
 
+            File.WriteAllBytes(path, Upd(1, ("../a.bin", Raw)));
+            Assert.Contains("File name leaves the output directory.", Run(path, dir));
+            Assert.False(File.Exists(Path.Combine(work, "a.bin")));
+
             File.WriteAllBytes(path, good.Take(good.Length - 1).ToArray());
             Assert.Contains("Read failed.", Run(path, dir));
 
