@@ -148,6 +148,7 @@ namespace UdcExtract
             {
                 directory += Path.DirectorySeparatorChar;
             }
+            directory = Path.GetFullPath(directory);
 
             try
             {
@@ -174,7 +175,7 @@ namespace UdcExtract
                         if (doExtract)
                         {
                             string destPath = Path.GetFullPath(directory + fname);
-                            if (!destPath.StartsWith(Path.GetFullPath(directory), StringComparison.Ordinal))
+                            if (!destPath.StartsWith(directory, StringComparison.Ordinal))
                             {
                                 Console.WriteLine("File name leaves the output directory.");
                                 return false;
